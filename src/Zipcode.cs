@@ -151,6 +151,7 @@ namespace ZipcodeSearch
             //ダウンロードした CSV を読み込み、分割して Dictionary に追加
             Console.WriteLine("loading...");
             int loadCounter = 0;
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             using (TextFieldParser parser = new TextFieldParser(dataDir + dataZipName, Encoding.GetEncoding(dataZipEncode)))
             {
                 parser.Delimiters = new string[] { "," };
