@@ -144,8 +144,8 @@ namespace ZipcodeSearch
             using (ZipFile zip = ZipFile.Read(dataDir + "data.zip"))
             {
                 // The entry is looked up by the name in dataZipName, and it is extracted next to
-                // the zip in dataDir.
-                zip[dataZipName].Extract(dataDir);
+                // the zip in dataDir, replacing a file left there by an earlier run.
+                zip[dataZipName].Extract(dataDir, ExtractExistingFileAction.OverwriteSilently);
             }
 
             //ダウンロードした CSV を読み込み、分割して Dictionary に追加

@@ -37,6 +37,15 @@ namespace ZipcodeSearch.Tests
                 File.ReadAllLines(Zipcode.dataDir + "100")[1].Split('\t'));
         }
 
+        [Fact]
+        public void MakeZipcodeDataReplacesACsvLeftByAnEarlierRun()
+        {
+            File.WriteAllText(Zipcode.dataDir + Zipcode.dataZipName, "");
+            Zipcode.MakeZipcodeData();
+            Assert.False(File.Exists(Zipcode.dataDir + Zipcode.dataZipName));
+            Assert.Equal(3, File.ReadAllLines(Zipcode.dataDir + "100").Length);
+        }
+
         [Theory]
         [InlineData("100", 0)]
         [InlineData("100", 2)]
